@@ -380,7 +380,7 @@ namespace Zenlefen.PortalAccess
                 else
                     ret.Append("&state=aeria_xx");
                 ret.Append("&theme=api_ignite");
-                ret.Append("&redirect_uri=" + ZenlefenWebServer + "/portal/loginreturn.aspx ");
+                ret.Append("&redirect_uri=" + ZenlefenWebServer + "/portal/loginreturn.aspx");
                 ret.Append("&client_id=" + ClientID);
 
                 return ret.ToString();
@@ -405,7 +405,7 @@ namespace Zenlefen.PortalAccess
 
         public string LogoutURL
         {
-            get { return WebServerURL+@"\logout"; }
+            get { return WebServerURL+"/logout"; }
         }
 
         public string AccessTokenURL
