@@ -237,9 +237,9 @@ namespace Zenlefen.PortalAccess
                 if (Cookies != null)
                 {
                     webRequest.CookieContainer = new CookieContainer();
-                    foreach (HttpCookie c in Cookies)
+                    foreach (string name in Cookies)
                     {
-                        webRequest.CookieContainer.Add(new Cookie(c.Name, c.Value));
+                        webRequest.CookieContainer.Add(uri, new Cookie(name, Cookies[name].Value));
                     }
                 }
                 webRequest.Headers["Accept-Encoding"] = "gzip,deflate";

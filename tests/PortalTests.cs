@@ -43,13 +43,12 @@ namespace Zenlefen.PortalAccess.Tests
         [Fact]
         public void LogAndLogExceptionAppendDatedLines()
         {
-            string logFile = Path.Combine(Directory.GetCurrentDirectory(), @"C:\temp\PortalAccess.log");
-            File.Delete(logFile);
+            File.Delete(StandIns.LogFile);
 
             CommonPortal.Log("first line");
             CommonPortal.LogException("second", new InvalidOperationException("broken"));
 
-            string[] lines = File.ReadAllLines(logFile);
+            string[] lines = File.ReadAllLines(StandIns.LogFile);
             Assert.EndsWith(": first line", lines[0]);
             Assert.True(DateTime.TryParse(lines[0].Substring(0, lines[0].Length - ": first line".Length), out _));
             Assert.EndsWith(": second", lines[1]);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 using Zenlefen.PortalAccess.Stubs;
 
@@ -13,6 +15,7 @@ namespace Zenlefen.PortalAccess.Tests
     public class StandIns
     {
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        public static readonly string LogFile = Path.Combine(Directory.GetCurrentDirectory(), @"C:\temp\PortalAccess.log");
         public readonly string ConnectString;
 
         public StandIns()
@@ -21,6 +24,13 @@ namespace Zenlefen.PortalAccess.Tests
             ConnectString = "Server=127.0.0.1," + sqlServer.Port + ";Database=tgmaster;User Id=test;Password=test";
             SqlAccess._TgMasterDBAccessDev = new SqlAccess(ConnectString, false);
             SqlAccess.UseDevServer = true;
+
+            TcpListener freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            int portalPort = ((IPEndPoint)freePort.LocalEndpoint).Port;
+            freePort.Stop();
+            PortalServerStub portalServer = new PortalServerStub(Root + "/stubs/example-accounts.txt", portalPort);
+            AeriaPortal.TEST_API_SERVER = portalServer.Url.TrimEnd('/');
         }
     }
 
