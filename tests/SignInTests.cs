@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Web;
@@ -52,7 +53,7 @@ namespace Zenlefen.PortalAccess.Tests
             post.Cookies.Add(new HttpCookie("session", "abc"));
             post.PostItems.Add("grant_type", "authorization_code");
             post.PostItems.Add("code", "code-bob");
-            string token = new AeriaAccessToken((System.Collections.Generic.Dictionary<string, string>)CommonPortal.ParseJSON(post.Post())).Token;
+            string token = new AeriaAccessToken((Dictionary<string, string>)CommonPortal.ParseJSON(post.Post())).Token;
 
             PostSubmitter get = new PostSubmitter(Portal.APIServerURL + "/services/v1/user/uid.json");
             get.PostItems.Add("access_token", token);
