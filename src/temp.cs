@@ -21,6 +21,7 @@ namespace Zenlefen.PortalAccess
         {
             HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
             request.KeepAlive = true;
+            request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             return request;
         }
     }
@@ -59,7 +60,7 @@ namespace Zenlefen.PortalAccess
                 wc.Headers["Accept-Encoding"] = "gzip,deflate,sdch";
                 wc.Headers["Accept-Language"] = "en-US,en;q=0.8";
                 wc.Headers["Accept-Charset"] = "ISO-8859-1,utf-8;q=0.7,*;q=0.3";
-                wc.Headers["User-Agent"] = "User-Agent: Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.1 (KHTML, like Gecko) Chrome/21.0.1180.89 Safari/537.1";
+                wc.Headers["User-Agent"] = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.1 (KHTML, like Gecko) Chrome/21.0.1180.89 Safari/537.1";
                 string r = wc.DownloadString(url);
                 return r;
             }
@@ -87,6 +88,8 @@ namespace Zenlefen.PortalAccess
                     foreach (string entry in entries)
                     {
                         string[] keyval = entry.Replace("\"", "").Split(new char[] { ':' });
+                        if (keyval.Length < 2)
+                            continue;
                         dDict[keyval[0].Trim()] = keyval[1].Trim();
                     }
                 }
@@ -243,6 +246,7 @@ namespace Zenlefen.PortalAccess
                     }
                 }
                 webRequest.Headers["Accept-Encoding"] = "gzip,deflate";
+                webRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 webRequest.Headers["Accept-Language"] = "en-US,en;q=0.8";
                 webRequest.Headers["Accept-Charset"] = "ISO-8859-1,utf-8;q=0.7,*;q=0.3";
                 webRequest.UserAgent = "Mozilla/5.0 (Windows; U; Windows NT 6.1; en-US) AppleWebKit/533.3";
@@ -646,19 +650,25 @@ namespace Zenlefen.PortalAccess
                 SqlDataReader reader = cmd.ExecuteReader();
 
                 List<PortalDBRecord> res = new List<PortalDBRecord>();
-                while (reader.Read())
+                try
                 {
-                    PortalDBRecord record = new PortalDBRecord();
-                    record.ID = reader.GetInt32(0);
-                    record.Name = reader.GetString(1);
-                    record.Oauth_Method = reader.IsDBNull(2) ? null : reader.GetString(2);
-                    record.Oauth_URL_Browser_Login = reader.IsDBNull(3) ? null : reader.GetString(3);
-                    record.Oauth_URL_Access_Token = reader.IsDBNull(4) ? null : reader.GetString(4);
-                    record.Oauth_URL_Renew_Token = reader.IsDBNull(5) ? null : reader.GetString(5);
-                    record.Oauth_URL_Logout = reader.IsDBNull(6) ? null : reader.GetString(6);
-                    res.Add(record);
+                    while (reader.Read())
+                    {
+                        PortalDBRecord record = new PortalDBRecord();
+                        record.ID = reader.GetInt32(0);
+                        record.Name = reader.GetString(1);
+                        record.Oauth_Method = reader.IsDBNull(2) ? null : reader.GetString(2);
+                        record.Oauth_URL_Browser_Login = reader.IsDBNull(3) ? null : reader.GetString(3);
+                        record.Oauth_URL_Access_Token = reader.IsDBNull(4) ? null : reader.GetString(4);
+                        record.Oauth_URL_Renew_Token = reader.IsDBNull(5) ? null : reader.GetString(5);
+                        record.Oauth_URL_Logout = reader.IsDBNull(6) ? null : reader.GetString(6);
+                        res.Add(record);
+                    }
                 }
-                reader.Close();
+                finally
+                {
+                    reader.Close();
+                }
 
                 return res;
 
@@ -705,25 +715,32 @@ namespace Zenlefen.PortalAccess
                     cmd.Parameters.Add("@username", System.Data.SqlDbType.NVarChar).Value = portalUsername;
                 SqlDataReader reader = cmd.ExecuteReader();
 
-                if (reader.Read())
+                try
                 {
-                    result = new ZenlefenPortalAccountRecord();
-                    result.ZenlefenAccountID = reader.GetInt32(0);
-                    result.ZenlefenUsername = reader.GetString(1);
-                    result.ZenlefenPassword = reader.GetString(2);
-                    if (!reader.IsDBNull(3))
+                    if (reader.Read())
                     {
+                        result = new ZenlefenPortalAccountRecord();
+                        result.PortalID = portalID;
+                        result.ZenlefenAccountID = reader.GetInt32(0);
+                        result.ZenlefenUsername = reader.GetString(1);
+                        result.ZenlefenPassword = reader.GetString(2);
+                        if (!reader.IsDBNull(3))
+                        {
 
-                        result.ZenlefenPasswordHash = new byte[reader.GetBytes(3, 0, null, 0, Int32.MaxValue)];
-                        reader.GetBytes(3, 0, result.ZenlefenPasswordHash, 0, result.ZenlefenPasswordHash.Length);
+                            result.ZenlefenPasswordHash = new byte[reader.GetBytes(3, 0, null, 0, Int32.MaxValue)];
+                            reader.GetBytes(3, 0, result.ZenlefenPasswordHash, 0, result.ZenlefenPasswordHash.Length);
+                        }
+                        result.PortalAccountXrefID = reader.GetInt32(4);
+                        result.PortalUsername = reader.IsDBNull(5) ? null : reader.GetString(5);
+                        result.PortalUserID = reader.GetInt32(6);
+                        result.AccessToken = reader.IsDBNull(7) ? null : reader.GetString(7);
+                        result.IsValid = true;
                     }
-                    result.PortalAccountXrefID = reader.GetInt32(4);
-                    result.PortalUsername = reader.IsDBNull(5) ? null : reader.GetString(5);
-                    result.PortalUserID = reader.GetInt32(6);
-                    result.AccessToken = reader.GetString(7);
-                    result.IsValid = true;
                 }
-                reader.Close();
+                finally
+                {
+                    reader.Close();
+                }
 
                 return result;
             }
@@ -745,7 +762,7 @@ namespace Zenlefen.PortalAccess
 
                 cmd.Parameters.Add("@now", System.Data.SqlDbType.DateTime).Value = DateTime.Now.ToUniversalTime();
                 cmd.Parameters.Add("@token", System.Data.SqlDbType.NVarChar).Value = portalAccount.AccessToken == null ? System.Data.SqlTypes.SqlString.Null : portalAccount.AccessToken;
-                cmd.Parameters.Add("@info1", System.Data.SqlDbType.NVarChar).Value = portalAccount.AccessToken == null ? System.Data.SqlTypes.SqlString.Null : portalAccount.RefreshToken;
+                cmd.Parameters.Add("@info1", System.Data.SqlDbType.NVarChar).Value = portalAccount.RefreshToken == null ? System.Data.SqlTypes.SqlString.Null : portalAccount.RefreshToken;
                 cmd.Parameters.Add("@paxid", System.Data.SqlDbType.Int).Value = portalAccount.PortalAccountXrefID;
                 if (portalAccount.PortalUserID == 0)
                     cmd.Parameters.Add("@username", System.Data.SqlDbType.NVarChar).Value = (object)portalAccount.PortalUsername ?? DBNull.Value;

@@ -1,9 +1,10 @@
 // Stand-in for the portal's OAuth and API server, a sign-in service that can't be had here:
-// it signs in the accounts of a text file and answers the calls that AeriaPortal makes.
+// it signs in the accounts of a text file and answers the calls that AeriaPortal makes, gzip-compressed when asked.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -46,6 +47,14 @@ namespace Zenlefen.PortalAccess.Stubs
                 HttpListenerContext context = Listener.GetContext();
                 int status = 200;
                 byte[] body = Encoding.UTF8.GetBytes(Answer(context.Request, ref status));
+                if ((context.Request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
+                {
+                    MemoryStream compressed = new MemoryStream();
+                    using (GZipStream gzip = new GZipStream(compressed, CompressionMode.Compress))
+                        gzip.Write(body, 0, body.Length);
+                    body = compressed.ToArray();
+                    context.Response.AddHeader("Content-Encoding", "gzip");
+                }
                 context.Response.StatusCode = status;
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(body, 0, body.Length);

@@ -9,4 +9,5 @@ INSERT INTO account (account_id, user_name, password, passhash) VALUES
 INSERT INTO portal_account_xref (portal_account_xref_id, account_id, portal_id, portal_userid, portal_username, access_token) VALUES
     (1, 1, 1, 4242, 'alice_portal', 'first-token'),
     (2, 2, 1, 4343, 'bob_portal', 'first-token'),
-    (3, 2, 2, 77, 'bob_second', 'first-token');
+    (3, 2, 2, 77, 'bob_second', 'first-token'),
+    (4, 1, 2, 88, 'alice_second', NULL);

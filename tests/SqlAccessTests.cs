@@ -46,6 +46,10 @@ namespace Zenlefen.PortalAccess.Tests
             Assert.Equal(2, byName.ZenlefenAccountID);
             Assert.Equal(4343, byName.PortalUserID);
             Assert.Null(byName.ZenlefenPasswordHash);
+
+            ZenlefenPortalAccountRecord noToken = SqlAccess.TgMasterDBAccess.GetZenleFenPortalAccount(2, 88, null);
+            Assert.True(noToken.IsValid);
+            Assert.Null(noToken.AccessToken);
         }
 
         [Fact]
