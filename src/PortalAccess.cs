@@ -61,8 +61,7 @@ namespace Zenlefen.PortalAccess
                 wc.Headers["Accept-Language"] = "en-US,en;q=0.8";
                 wc.Headers["Accept-Charset"] = "ISO-8859-1,utf-8;q=0.7,*;q=0.3";
                 wc.Headers["User-Agent"] = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.1 (KHTML, like Gecko) Chrome/21.0.1180.89 Safari/537.1";
-                string r = wc.DownloadString(url);
-                return r;
+                return wc.DownloadString(url);
             }
         }
 
@@ -190,9 +189,7 @@ namespace Zenlefen.PortalAccess
             }
 
             // Add the vars to the url
-            string retval = PostData(m_url, sb.ToString());
-
-            return retval;
+            return PostData(m_url, sb.ToString());
         }
 
         /// <summary> 
@@ -467,10 +464,7 @@ namespace Zenlefen.PortalAccess
             string strResult = ExcuteHTTPGet(strCall, null, null);
             object jsonData = ParseJSON(strResult);
             if (jsonData is string)
-            {
-                int ret = int.Parse(jsonData as string);
-                return ret;
-            }
+                return int.Parse(jsonData as string);
             else
                 throw new Exception("No ID");
         }
